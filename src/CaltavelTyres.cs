@@ -244,7 +244,7 @@ namespace Caltavel.SimHub
         {
             // The raw front-left game value is read only when the wear writer's learnt basis needs
             // it; otherwise NaN is passed.
-            double rawFront = wear.Learnt == WearBasis.RawGameValue ? RawWearFrontLeft() : double.NaN;
+            double rawFront = wear.Learnt == StandardWearChannels.Scale.Unknown ? RawWearFrontLeft() : double.NaN;
             wearSubstituting = wear.Apply(data, Treads(current), rawFront, enabled);
             wearStatus = current == null ? "Waiting for the Zalratro Telemetry Agent" : wear.Status;
         }
@@ -432,7 +432,7 @@ namespace Caltavel.SimHub
             PluginManagerEvents.Instance.PreUpdate -= OnPreUpdate;
             // Unsubscribed first, so no later frame can write the channels again after they are
             // restored.
-            lock (gate) { channels.Release(); substituting = false; }
+            lock (gate) { channels.Release(); pressures.Release(); wear.Release(); substituting = false; pressureSubstituting = false; wearSubstituting = false; }
             this.SaveCommonSettings("CaltavelTyresSettings", Settings);
             if (timer != null) { timer.Dispose(); }
             if (http != null) { http.Dispose(); }
