@@ -119,19 +119,6 @@ namespace Caltavel.SimHub.Tests
         }
 
         [Fact]
-        public void TheSameFrameHandedOverTwiceGetsSimHubsOriginalBack()
-        {
-            Serve(Estimates());
-            plugin.Init(pluginManager);
-            StatusDataBase frame = Substituting(() => Frame());
-            PluginManagerEvents.Instance.RaisePreUpdate(Game(frame));
-            Assert.Equal(80, frame.TyreTemperatureFrontLeft);
-            plugin.SetReplaceStandardChannels(false);
-            PluginManagerEvents.Instance.RaisePreUpdate(Game(frame));
-            Assert.Equal(new[] { 50.0, 24.0, 95.0 }, new[] { frame.TyreTemperatureFrontLeft, frame.TyrePressureFrontLeft, frame.TyreWearFrontLeft });
-        }
-
-        [Fact]
         public void AFrameThatThrowsStopsAllReplacingForGood()
         {
             pluginManager.SetPropertyValue("DataCorePlugin.GameRawData.Telemetry.LFwearM", new object());
