@@ -266,7 +266,7 @@ namespace Caltavel.SimHub
             for (int i = 0; i < 4; i++)
             {
                 object value;
-                result[i] = current.Values.TryGetValue(Corners[i] + ".TreadEstPct", out value) ? Number(value) : (double?)null;
+                result[i] = current.Values.TryGetValue(Corners[i] + ".TreadEstPct", out value) ? Number(value) : null;
             }
             return result;
         }
@@ -391,7 +391,7 @@ namespace Caltavel.SimHub
                     object valid = v[prefix + "Valid"];
                     // Zone index is c * 3 + z, so FR Middle is 1 * 3 + 1 = 4. Surface zones count
                     // only when their Valid flag is true; core zones have no Valid flag.
-                    r.Zones[c * 3 + z] = core ? Number(v[Corners[c] + ".Core." + Zones[z] + ".C"]) : valid is bool && (bool)valid ? Number(v[prefix + "C"]) : (double?)null;
+                    r.Zones[c * 3 + z] = core ? Number(v[Corners[c] + ".Core." + Zones[z] + ".C"]) : valid is bool && (bool)valid ? Number(v[prefix + "C"]) : null;
                 }
             }
             // A core reading with no corner value at all is treated as no model.
