@@ -207,12 +207,11 @@ namespace Caltavel.SimHub
                 // Core readings or mean surface readings, depending on the setting. Both are
                 // prebuilt in the snapshot.
                 TyreReadings readings = current == null ? null : Settings.Temperatures == TemperatureSource.Core ? current.Core : current.Readings;
-                bool temperatureWanted = Settings.ReplaceStandardChannels && !faulted && !stopped;
-                bool pressureWanted = temperatureWanted;
+                bool wanted = Settings.ReplaceStandardChannels && !faulted && !stopped;
                 // All three writers are updated under one lock, so End cannot release them halfway
                 // through a frame.
-                lock (gate) { substituting = channels.Apply(e.GameData, readings, temperatureWanted); UpdatePressure(e.GameData, current, pressureWanted); UpdateWear(e.GameData, current, temperatureWanted); }
-                if (temperatureWanted || pressureWanted) { if (Settings.WriteDiagnostics) { Report(e.GameData); } }
+                lock (gate) { substituting = channels.Apply(e.GameData, readings, wanted); UpdatePressure(e.GameData, current, wanted); UpdateWear(e.GameData, current, wanted); }
+                if (wanted) { if (Settings.WriteDiagnostics) { Report(e.GameData); } }
             }
             catch (Exception)
             {
