@@ -206,7 +206,7 @@ namespace Caltavel.SimHub
                 Snapshot current = Fresh();
                 // Core readings or mean surface readings, depending on the setting. Both are
                 // prebuilt in the snapshot.
-                TyreReadings readings = current == null ? null : Settings.Temperatures == TemperatureSource.Core ? current.Core : current.Readings;
+                TyreReadings readings = current == null ? null : Settings.Temperatures == TemperatureSource.Core ? current.Core : current.Surface;
                 bool wanted = Settings.ReplaceStandardChannels && !faulted && !stopped;
                 // All three writers are updated under one lock, so End cannot release them halfway
                 // through a frame.
@@ -364,7 +364,7 @@ namespace Caltavel.SimHub
                 }
                 // Checked again after the await, so a poll still in flight when End runs cannot
                 // publish a snapshot.
-                if (!stopped) { snapshot = new Snapshot { Values = values, Readings = ReadingsFrom(values, false), Core = ReadingsFrom(values, true), At = Stopwatch.GetTimestamp() }; }
+                if (!stopped) { snapshot = new Snapshot { Values = values, Surface = ReadingsFrom(values, false), Core = ReadingsFrom(values, true), At = Stopwatch.GetTimestamp() }; }
             }
             catch (Exception) { snapshot = null; }
             finally { Interlocked.Exchange(ref polling, 0); }
@@ -441,7 +441,7 @@ namespace Caltavel.SimHub
         private sealed class Snapshot
         {
             public Dictionary<string, object> Values;
-            public TyreReadings Readings;
+            public TyreReadings Surface;
             public TyreReadings Core;
             public long At;
         }
