@@ -30,17 +30,17 @@ namespace Caltavel.SimHub {
             // Percent candidates get a tolerance of 0.6 and fraction candidates 0.006, so both
             // allow the same relative slack. Example: raw 0.5 makes 50 fit both percent forms and
             // 0.5 fit both fraction forms, so n is 2 and the scale stays Unknown.
-            bool pct = Math.Abs(simhub - raw * 100) < 0.6;
-            bool pct2 = Math.Abs(simhub - (100 - raw * 100)) < 0.6;
-            bool frac = Math.Abs(simhub - raw) < tol;
-            bool frac2 = Math.Abs(simhub - (1 - raw)) < tol;
-            int n = (pct ? 1 : 0) + (pct2 ? 1 : 0) + (frac ? 1 : 0) + (frac2 ? 1 : 0);
+            bool remainingPercent = Math.Abs(simhub - raw * 100) < 0.6;
+            bool wornPercent = Math.Abs(simhub - (100 - raw * 100)) < 0.6;
+            bool remainingFraction = Math.Abs(simhub - raw) < tol;
+            bool wornFraction = Math.Abs(simhub - (1 - raw)) < tol;
+            int n = (remainingPercent ? 1 : 0) + (wornPercent ? 1 : 0) + (remainingFraction ? 1 : 0) + (wornFraction ? 1 : 0);
             // Zero matches or an ambiguous reading leaves the scale Unknown, and a later sample
             // tries again.
             if (n != 1) return Scale.Unknown;
-            if (pct) return Scale.RemainingPercent;
-            if (pct2) return Scale.WornPercent;
-            return frac ? Scale.RemainingFraction : Scale.WornFraction;
+            if (remainingPercent) return Scale.RemainingPercent;
+            if (wornPercent) return Scale.WornPercent;
+            return remainingFraction ? Scale.RemainingFraction : Scale.WornFraction;
         }
 
         /// <summary>
