@@ -26,7 +26,7 @@ namespace Caltavel.SimHub {
             var source = new ComboBox { MinWidth = 320 };
             source.Items.Add("Core (carcass): Caltavel tyre twin");
             source.Items.Add("Surface: Caltavel's live estimate");
-            // This cast and the reverse cast on line 186 depend on item order matching
+            // This cast and the reverse cast below depend on item order matching
             // TemperatureSource. A stored value with no matching item gives an index that selects
             // nothing.
             source.SelectedIndex = (int)plugin.Settings.Temperatures;
